@@ -312,6 +312,19 @@ namespace StatsRecorder
         }
     }
 
+    public class AllData
+    {
+        public AllData()
+        {
+            Data = new List<ResData>();
+        }
+
+        public List<ResData> Data { get; set; }
+        public string Error { get; set; }
+        public string ClientID { get; set; }
+        public string MachineID { get; set; }
+    }
+
     public class DiskData
     {
         public DiskData()

@@ -1,0 +1,83 @@
+using Newtonsoft.Json;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace StatsRecorder
+{
+    public class WorkTests
+    {
+        [Fact]
+        public async Task MainPostsSnapshotToPutData()
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(ConfigurationManager.AppSettings["Url"] + "/");
+            listener.Start();
+            try
+            {
+                var request = listener.GetContextAsync();
+                var run = Task.Run(() => typeof(Work).Assembly.EntryPoint.Invoke(null, new object[] { new string[0] }));
+                Assert.Same(request, await Task.WhenAny(request, run));
+                var context = await request;
+                string form;
+                using (var reader = new StreamReader(context.Request.InputStream))
+                    form = reader.ReadToEnd();
+                context.Response.Close();
+                await run;
+
+                Assert.Equal("/Home/PutData", context.Request.Url.AbsolutePath);
+                Assert.StartsWith("data=", form);
+                var stats = JsonConvert.DeserializeObject<AllData>(Utils.Decompress(WebUtility.UrlDecode(form.Substring(5))));
+                Assert.Equal("test-client", stats.ClientID);
+                Assert.Equal("test-machine", stats.MachineID);
+                var resources = stats.Data.Select(f => f.Resource).ToList();
+                foreach (var resource in new[] { Resource.CPU, Resource.RAM, Resource.NETWORK, Resource.DISK_SPACE, Resource.PROCESSES, Resource.THREADS })
+                    Assert.Contains(resource, resources);
+                Assert.True(stats.Data.Single(f => f.Resource == Resource.RAM).MaxValue > 0);
+            }
+            finally
+            {
+                listener.Close();
+            }
+        }
+
+        [Fact]
+        public void SecondRunAddsDiskEntry()
+        {
+            Work.Monitor();
+            var stats = Work.Monitor();
+
+            Assert.Null(stats.Error);
+            Assert.Contains(stats.Data, f => f.Resource == Resource.DISK);
+        }
+
+        [Fact]
+        public void BrokenHelperFileGivesError()
+        {
+            File.WriteAllText("StatsRecorder_helper_data.txt", "not json");
+            try
+            {
+                var stats = Work.Monitor();
+
+                Assert.NotNull(stats.Error);
+                Assert.Empty(stats.Data);
+            }
+            finally
+            {
+                File.Delete("StatsRecorder_helper_data.txt");
+            }
+        }
+
+        [Fact]
+        public void CompressRoundTrips()
+        {
+            string text = string.Concat(Enumerable.Repeat("Größe ½ — данные 数据 ", 200));
+
+            Assert.Equal(text, Utils.Decompress(Utils.Compress(text)));
+            Assert.Equal(string.Empty, Utils.Decompress(Utils.Compress(string.Empty)));
+        }
+    }
+}

@@ -153,7 +153,7 @@ namespace StatsRecorder
 
                                     var rr = Convert.ToInt64(spl[1]);
 
-                                    t.ReadBytes[GetName(p.ProcessName)] = rr;
+                                    t.ReadBytes[GetName(p.ProcessName)] = (t.ReadBytes.ContainsKey(GetName(p.ProcessName)) ? t.ReadBytes[GetName(p.ProcessName)] : 0) + rr;
                                 }
                                 if (line3.StartsWith("write_bytes"))
                                 {
@@ -161,7 +161,7 @@ namespace StatsRecorder
 
                                     var rr = Convert.ToInt64(spl[1]);
 
-                                    t.WrittenBytes[GetName(p.ProcessName)] = rr;
+                                    t.WrittenBytes[GetName(p.ProcessName)] = (t.WrittenBytes.ContainsKey(GetName(p.ProcessName)) ? t.WrittenBytes[GetName(p.ProcessName)] : 0) + rr;
                                 }
                             }
                         }
@@ -176,7 +176,7 @@ namespace StatsRecorder
                 var time = (t.RecordData - d.RecordData);
                 if (time.TotalMinutes <= 2)
                 {
-                    foreach (Process p in procs)
+                    foreach (Process p in procs.GroupBy(f => GetName(f.ProcessName)).Select(f => f.First()))
                     {
                         if (d.ReadBytes.ContainsKey(GetName(p.ProcessName)) && t.ReadBytes.ContainsKey(GetName(p.ProcessName)))
                         {

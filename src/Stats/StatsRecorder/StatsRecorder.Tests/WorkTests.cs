@@ -1,5 +1,7 @@
 using Newtonsoft.Json;
+using System;
 using System.Configuration;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -52,6 +54,34 @@ namespace StatsRecorder
 
             Assert.Null(stats.Error);
             Assert.Contains(stats.Data, f => f.Resource == Resource.DISK);
+        }
+
+        [Fact]
+        public void SameNamedProcessesCountOnceInDisk()
+        {
+            File.Copy("/bin/sleep", "statsdup", true);
+            File.Copy("/bin/sleep", "statsone", true);
+            var started = new[] { "statsdup", "statsdup", "statsone" }.Select(f => Process.Start(Path.GetFullPath(f), "60")).ToList();
+            try
+            {
+                var before = new DiskData { RecordData = DateTime.Now.AddSeconds(-60) };
+                foreach (var name in new[] { "statsdup", "statsone" })
+                {
+                    before.ReadBytes[name] = -1000000000000;
+                    before.WrittenBytes[name] = 0;
+                }
+                Work.InsertDiskData(before);
+
+                var disk = Work.Monitor().Data.Single(f => f.Resource == Resource.DISK).Processes;
+
+                long one = disk.Single(f => f.Name == "statsone").Value;
+                Assert.InRange(disk.Single(f => f.Name == "statsdup").Value, one - one / 100, one + one / 100);
+            }
+            finally
+            {
+                foreach (var process in started)
+                    process.Kill();
+            }
         }
 
         [Fact]

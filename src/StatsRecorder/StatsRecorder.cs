@@ -234,7 +234,7 @@ namespace StatsRecorder
                 if (drive.IsReady && drive.TotalSize != 0)
                 {
                     driveUsage.Add(new ProcessValue() { Name = drive.Name, Value = 100 - drive.TotalFreeSpace * 100 / drive.TotalSize });
-                    totalSpace += drive.TotalSize;
+                    totalSpace += drive.TotalSize / 1048576;
                     usedSpaceMb += (drive.TotalSize - drive.TotalFreeSpace) / 1048576;
                 }
             }

@@ -54,6 +54,8 @@ namespace StatsRecorder
 
             Assert.Null(stats.Error);
             Assert.Contains(stats.Data, f => f.Resource == Resource.DISK);
+            var drives = DriveInfo.GetDrives().Where(f => f.IsReady && f.TotalSize != 0);
+            Assert.Equal(drives.Sum(f => f.TotalSize / 1048576), stats.Data.Single(f => f.Resource == Resource.DISK_SPACE).MaxValue);
         }
 
         [Fact]

@@ -30,17 +30,17 @@ namespace StatsRecorder
         private static AllData TakeStats()
         {
             AllData data = new AllData();
-            float cpuscore = 0;
+            float cpuScore = 0;
                        
             // Give the procc some time to do stuff
-            using (var cpuCount = new PerformanceCounter())
+            using (var cpuCounter = new PerformanceCounter())
             {
-                cpuCount.CategoryName = "Processor";
-                cpuCount.CounterName = "% Processor Time";
-                cpuCount.InstanceName = "_Total";
-                cpuCount.NextValue();
+                cpuCounter.CategoryName = "Processor";
+                cpuCounter.CounterName = "% Processor Time";
+                cpuCounter.InstanceName = "_Total";
+                cpuCounter.NextValue();
                 System.Threading.Thread.Sleep(1000);
-                cpuscore = (int)cpuCount.NextValue();
+                cpuScore = (int)cpuCounter.NextValue();
             }
             var dictionary = new Dictionary<string, PerformanceCounter>(); // This holds a pointer to the counters so you can keep using them
             List<ProcessValue> processTime = new List<ProcessValue>();
@@ -78,9 +78,9 @@ namespace StatsRecorder
                 foreach (var closer in dictionary)
                     closer.Value.Dispose(); // close the counters
             }
-            data.Data.Add(new ResData() { Value = (long)Math.Round((double)cpuscore, 0), Processes = processTime, Resource = Resource.CPU });
+            data.Data.Add(new ResData() { Value = (long)Math.Round((double)cpuScore, 0), Processes = processTime, Resource = Resource.CPU });
             
-            var memProcesss = new List<ProcessValue>();
+            var memProcesses = new List<ProcessValue>();
 
             long totalRAM = 0;
             using (var ramCounter = new PerformanceCounter("Mono Memory", "Total Physical Memory"))
@@ -94,12 +94,12 @@ namespace StatsRecorder
                 {
                     double val = processCounter.NextValue();
                     
-                    memProcesss.Add(new ProcessValue() { Name = GetName(instance), Value = (long)Math.Round((double)val, 0) });
+                    memProcesses.Add(new ProcessValue() { Name = GetName(instance), Value = (long)Math.Round((double)val, 0) });
                 }
             }
-            memProcesss = memProcesss.GroupBy(f => f.Name).Select(f => new ProcessValue() { Name = f.Key, Value = (long)Math.Round(f.Sum(z => z.Value) / 1048576.0, 0) }).Where(f => f.Value > 0).OrderByDescending(f => f.Value).Take(10).ToList();
+            memProcesses = memProcesses.GroupBy(f => f.Name).Select(f => new ProcessValue() { Name = f.Key, Value = (long)Math.Round(f.Sum(z => z.Value) / 1048576.0, 0) }).Where(f => f.Value > 0).OrderByDescending(f => f.Value).Take(10).ToList();
             
-            double ramAvailableMb = 0;
+            double ramUsedMb = 0;
             string meminfo = "/proc/meminfo";
             using (TextReader tr = new StreamReader(meminfo))
             {
@@ -110,7 +110,7 @@ namespace StatsRecorder
                     {
                         string[] values = result.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
-                        ramAvailableMb = totalRAM - Convert.ToDouble(values[1]) / 1024;
+                        ramUsedMb = totalRAM - Convert.ToDouble(values[1]) / 1024;
                         break;
                     }
                     result = tr.ReadLine();
@@ -119,9 +119,9 @@ namespace StatsRecorder
 
             data.Data.Add(new ResData()
             {
-                Value = (int)Math.Round(ramAvailableMb, 0),
+                Value = (int)Math.Round(ramUsedMb, 0),
                 MaxValue = totalRAM,
-                Processes = memProcesss,
+                Processes = memProcesses,
                 Resource = Resource.RAM
             });
             

@@ -78,13 +78,13 @@ namespace StatsRecorder
                 foreach (var closer in dictionary)
                     closer.Value.Dispose(); // close the counters
             }
-            data.Data.Add(new ResData() { Value = (long)Math.Round((double)cpuScore, 0), Processes = processTime, Resource = Resource.CPU });
+            data.Data.Add(new ResData() { Value = (long)Math.Round(cpuScore, 0), Processes = processTime, Resource = Resource.CPU });
             
             var memProcesses = new List<ProcessValue>();
 
             long totalRAM = 0;
             using (var ramCounter = new PerformanceCounter("Mono Memory", "Total Physical Memory"))
-                totalRAM = (long)Math.Round((double)(ramCounter.NextValue() / 1048576), 0);
+                totalRAM = (long)Math.Round(ramCounter.NextValue() / 1048576, 0);
 
             var processCategory = new PerformanceCounterCategory("Process");
             var memoryInstances = processCategory.GetInstanceNames();
@@ -94,7 +94,7 @@ namespace StatsRecorder
                 {
                     double val = processCounter.NextValue();
                     
-                    memProcesses.Add(new ProcessValue() { Name = GetName(instance), Value = (long)Math.Round((double)val, 0) });
+                    memProcesses.Add(new ProcessValue() { Name = GetName(instance), Value = (long)Math.Round(val, 0) });
                 }
             }
             memProcesses = memProcesses.GroupBy(f => f.Name).Select(f => new ProcessValue() { Name = f.Key, Value = (long)Math.Round(f.Sum(z => z.Value) / 1048576.0, 0) }).Where(f => f.Value > 0).OrderByDescending(f => f.Value).Take(10).ToList();
@@ -140,7 +140,7 @@ namespace StatsRecorder
                     var nm = "/proc/" + (p.Id) + "/io";
 
                     UnixFileSystemInfo info = null;
-                    if (File.Exists(nm) && UnixFileSystemInfo.TryGetFileSystemEntry(nm, out info) && info.CanAccess(global::Mono.Unix.Native.AccessModes.R_OK)) // check if we have access to the file
+                    if (File.Exists(nm) && UnixFileSystemInfo.TryGetFileSystemEntry(nm, out info) && info.CanAccess(AccessModes.R_OK)) // check if we have access to the file
                     {
                         using (StreamReader file3 = new StreamReader(nm))
                         {

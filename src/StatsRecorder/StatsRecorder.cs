@@ -129,9 +129,9 @@ namespace StatsRecorder
 
             var procs = Process.GetProcesses();
             
-            var d = GetDiskData();
+            var previous = GetDiskData();
 
-            var t = new DiskData();
+            var current = new DiskData();
 
             foreach(Process p in procs)
             {
@@ -153,7 +153,7 @@ namespace StatsRecorder
 
                                     var rr = Convert.ToInt64(spl[1]);
 
-                                    t.ReadBytes[GetName(p.ProcessName)] = (t.ReadBytes.ContainsKey(GetName(p.ProcessName)) ? t.ReadBytes[GetName(p.ProcessName)] : 0) + rr;
+                                    current.ReadBytes[GetName(p.ProcessName)] = (current.ReadBytes.ContainsKey(GetName(p.ProcessName)) ? current.ReadBytes[GetName(p.ProcessName)] : 0) + rr;
                                 }
                                 if (line3.StartsWith("write_bytes"))
                                 {
@@ -161,7 +161,7 @@ namespace StatsRecorder
 
                                     var rr = Convert.ToInt64(spl[1]);
 
-                                    t.WrittenBytes[GetName(p.ProcessName)] = (t.WrittenBytes.ContainsKey(GetName(p.ProcessName)) ? t.WrittenBytes[GetName(p.ProcessName)] : 0) + rr;
+                                    current.WrittenBytes[GetName(p.ProcessName)] = (current.WrittenBytes.ContainsKey(GetName(p.ProcessName)) ? current.WrittenBytes[GetName(p.ProcessName)] : 0) + rr;
                                 }
                             }
                         }
@@ -170,23 +170,23 @@ namespace StatsRecorder
                 catch (Exception) { }
                 
             }
-            InsertDiskData(t);
-            if(d != null)
+            InsertDiskData(current);
+            if(previous != null)
             {
-                var time = (t.RecordData - d.RecordData);
+                var time = (current.RecordData - previous.RecordData);
                 if (time.TotalMinutes <= 2)
                 {
                     foreach (Process p in procs.GroupBy(f => GetName(f.ProcessName)).Select(f => f.First()))
                     {
-                        if (d.ReadBytes.ContainsKey(GetName(p.ProcessName)) && t.ReadBytes.ContainsKey(GetName(p.ProcessName)))
+                        if (previous.ReadBytes.ContainsKey(GetName(p.ProcessName)) && current.ReadBytes.ContainsKey(GetName(p.ProcessName)))
                         {
-                            var s = new ProcessValue() { Name = GetName(p.ProcessName), Value = (long)Math.Round(((t.ReadBytes[GetName(p.ProcessName)] - d.ReadBytes[GetName(p.ProcessName)]) / (t.RecordData - d.RecordData).TotalSeconds), 0) };
+                            var processValue = new ProcessValue() { Name = GetName(p.ProcessName), Value = (long)Math.Round(((current.ReadBytes[GetName(p.ProcessName)] - previous.ReadBytes[GetName(p.ProcessName)]) / (current.RecordData - previous.RecordData).TotalSeconds), 0) };
 
 
-                            s.Value += (long)Math.Round(((t.WrittenBytes[GetName(p.ProcessName)] - d.WrittenBytes[GetName(p.ProcessName)]) / (t.RecordData - d.RecordData).TotalSeconds), 0);
+                            processValue.Value += (long)Math.Round(((current.WrittenBytes[GetName(p.ProcessName)] - previous.WrittenBytes[GetName(p.ProcessName)]) / (current.RecordData - previous.RecordData).TotalSeconds), 0);
 
 
-                            diskProcess.Add(s);
+                            diskProcess.Add(processValue);
                         }
                     }
                     

@@ -142,22 +142,22 @@ namespace StatsRecorder
                     UnixFileSystemInfo info = null;
                     if (File.Exists(nm) && UnixFileSystemInfo.TryGetFileSystemEntry(nm, out info) && info.CanAccess(AccessModes.R_OK)) // check if we have access to the file
                     {
-                        using (StreamReader file3 = new StreamReader(nm))
+                        using (StreamReader file = new StreamReader(nm))
                         {
-                            string line3;
-                            while ((line3 = file3.ReadLine()) != null)
+                            string line;
+                            while ((line = file.ReadLine()) != null)
                             {
-                                if (line3.StartsWith("read_bytes"))
+                                if (line.StartsWith("read_bytes"))
                                 {
-                                    string[] spl = line3.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                    string[] spl = line.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
                                     var rr = Convert.ToInt64(spl[1]);
 
                                     current.ReadBytes[GetName(p.ProcessName)] = (current.ReadBytes.ContainsKey(GetName(p.ProcessName)) ? current.ReadBytes[GetName(p.ProcessName)] : 0) + rr;
                                 }
-                                if (line3.StartsWith("write_bytes"))
+                                if (line.StartsWith("write_bytes"))
                                 {
-                                    string[] spl = line3.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+                                    string[] spl = line.Split(" ".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
 
                                     var rr = Convert.ToInt64(spl[1]);
 
